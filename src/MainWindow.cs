@@ -78,7 +78,7 @@ namespace TalbeTix
             Theme.Apply(dialog);
             dialog.Text="Обновление ФМС";dialog.ClientSize=new Size(680,430);dialog.FormBorderStyle=FormBorderStyle.FixedDialog;dialog.MaximizeBox=false;dialog.MinimizeBox=false;dialog.StartPosition=FormStartPosition.CenterParent;
             Label head=Theme.Label("ФМС "+release.version,22,null);head.SetBounds(28,24,620,52);dialog.Controls.Add(head);
-            Label notes=Theme.Label(string.Join("\n",release.Notes("ru")),10,null);notes.SetBounds(28,86,620,135);dialog.Controls.Add(notes);
+            Label notes=Theme.Label(string.Join("\n",release.NotesFor("ru")),10,null);notes.SetBounds(28,86,620,135);dialog.Controls.Add(notes);
             Label status=Theme.Label("Ваши анкеты и шаблоны сохранятся.",10,Theme.Muted);status.SetBounds(28,230,620,74);dialog.Controls.Add(status);
             ProgressBar progress=new ProgressBar { Minimum=0,Maximum=100,Visible=false };progress.SetBounds(28,312,620,8);dialog.Controls.Add(progress);
             // stage is null until a download succeeds. The same button downloads on the first

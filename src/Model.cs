@@ -149,6 +149,8 @@ namespace TalbeTix
             gate = new FileStream(Path.Combine(folder, "database.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             try
             {
+                // Mono does not enforce FileShare between processes, so the first byte is locked too.
+                gate.Lock(0, 1);
                 Data = File.Exists(PathName) ? Read(PathName) : new Database();
             }
             catch
@@ -234,7 +236,7 @@ namespace TalbeTix
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
             g.DrawImage(background, new RectangleF(0, 0, Width, Height));
             using (var font = new Font("Arial", 10.3f, FontStyle.Regular, GraphicsUnit.World))
-            using (var sf = new StringFormat(StringFormat.GenericTypographic) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap })
+            using (var sf = new StringFormat(StringFormat.GenericTypographic) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip })
             {
                 foreach (var f in Model.Fields)
                 {

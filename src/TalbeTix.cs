@@ -20,7 +20,7 @@ namespace TalbeTix {
 public sealed class ProductAbout : Form {
  public ProductAbout(){Theme.Apply(this);Text="О программе — ФМС";ClientSize=new Size(740,610);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;MinimizeBox=false;StartPosition=FormStartPosition.CenterParent;
  // The Image is disposed explicitly because PictureBox does not dispose the image it shows.
- PictureBox logo=new PictureBox{Image=Model.Image("logo.png"),SizeMode=PictureBoxSizeMode.Zoom};logo.SetBounds(32,28,100,100);Controls.Add(logo);logo.Disposed+=(s,e)=>logo.Image.Dispose();
+ Bitmap image=Model.Image("logo.png");PictureBox logo=new PictureBox{Image=image,SizeMode=PictureBoxSizeMode.Zoom};logo.SetBounds(32,28,100,100);Controls.Add(logo);logo.Disposed+=(s,e)=>image.Dispose();
  Add("ФМС",164,28,530,56,29,Theme.Ink);Add("Версия "+UpdateService.DisplayVersion,166,91,530,34,11,Theme.Muted);
  Add("Уведомления о прибытии иностранцев в России.\nАнкеты, шаблоны, печать и сохранение PDF.",34,164,675,70,11,Theme.Ink);
  Panel line=new Panel{BackColor=Theme.Line};line.SetBounds(34,254,672,1);Controls.Add(line);
@@ -43,7 +43,7 @@ internal static class Program {
  [STAThread]
  private static void Main(string[] args) {
   // Must run before any window is created, or Windows scales the fixed-pixel layout.
-  SetProcessDPIAware();
+  try{SetProcessDPIAware();}catch(DllNotFoundException){}catch(EntryPointNotFoundException){}
   Application.EnableVisualStyles();
   Application.SetCompatibleTextRenderingDefault(false);
   // Update mode returns before the data store is opened or any window is shown.
@@ -204,5 +204,33 @@ public static class Theme {
  /// None because all layout is in fixed pixels and the process is DPI-aware.
  /// </summary>
  public static void Apply(Form f){f.Font=Font(); f.ForeColor=Ink; f.BackColor=Bg; f.StartPosition=FormStartPosition.CenterScreen; f.AutoScaleMode=AutoScaleMode.None; f.HandleCreated+=(sender,args)=>{try{int dark=1;DwmSetWindowAttribute(f.Handle,20,ref dark,4);}catch(DllNotFoundException){}catch(EntryPointNotFoundException){}};using(Stream s=Model.Resource("app.ico"))f.Icon=new Icon(s);}
+}
+/// <summary>
+/// Paints itself from Primary, Nav and Enabled, so it looks the same under Mono as on Windows.
+/// </summary>
+public class ActionButton : Button {
+ public bool Primary,Nav;
+ public ActionButton(){FlatStyle=FlatStyle.Flat;FlatAppearance.BorderSize=0;Cursor=Cursors.Hand;}
+ protected override void OnPaint(PaintEventArgs e){Color back=!Enabled?Theme.Line:Primary?Theme.Teal:Nav?Theme.SidebarBg:Theme.Surface,fore=!Enabled?Theme.Muted:Primary?Theme.Bg:Theme.Ink;
+  using(SolidBrush b=new SolidBrush(back))e.Graphics.FillRectangle(b,ClientRectangle);if(!Primary&&!Nav&&Enabled)using(Pen p=new Pen(Theme.Line))e.Graphics.DrawRectangle(p,0,0,Width-1,Height-1);
+  using(SolidBrush b=new SolidBrush(fore))using(StringFormat f=new StringFormat(StringFormatFlags.NoWrap){Alignment=Nav?StringAlignment.Near:StringAlignment.Center,LineAlignment=StringAlignment.Center,Trimming=StringTrimming.EllipsisCharacter})e.Graphics.DrawString(Text,Font,b,new RectangleF(Nav?20:2,0,Width-(Nav?20:4),Height),f);}
+}
+/// <summary>
+/// The left navigation column with the program's name above y 128, where the nav buttons start.
+/// </summary>
+public class Sidebar : Panel {
+ public Sidebar(){Dock=DockStyle.Left;Width=284;BackColor=Theme.SidebarBg;
+  Bitmap image=Model.Image("logo.png");PictureBox logo=new PictureBox{Image=image,SizeMode=PictureBoxSizeMode.Zoom};logo.SetBounds(24,36,56,56);Controls.Add(logo);logo.Disposed+=(s,e)=>image.Dispose();
+  Label name=Theme.Label("ФМС",22,Theme.Ink);name.SetBounds(92,30,180,68);Controls.Add(name);}
+}
+/// <summary>
+/// Draws its items in its own BackColor and ForeColor, the selected one in the accent colour.
+/// </summary>
+public class ThemeCombo : ComboBox {
+ public ThemeCombo(){DrawMode=DrawMode.OwnerDrawFixed;FlatStyle=FlatStyle.Flat;}
+ protected override void OnFontChanged(EventArgs e){base.OnFontChanged(e);ItemHeight=Font.Height+8;}
+ protected override void OnDrawItem(DrawItemEventArgs e){if(e.Index<0)return;bool selected=(e.State&DrawItemState.Selected)!=0;
+  using(SolidBrush b=new SolidBrush(selected?Theme.Teal:BackColor))e.Graphics.FillRectangle(b,e.Bounds);
+  using(SolidBrush b=new SolidBrush(selected?Theme.Bg:ForeColor))using(StringFormat f=new StringFormat(StringFormatFlags.NoWrap){LineAlignment=StringAlignment.Center,Trimming=StringTrimming.EllipsisCharacter})e.Graphics.DrawString(GetItemText(Items[e.Index]),Font,b,e.Bounds,f);}
 }
 }

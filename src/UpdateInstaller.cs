@@ -27,7 +27,8 @@ namespace TalbeTix
         public long bytes { get; set; }
         public Dictionary<string, string[]> notes { get; set; }
         public bool IsNewer { get { return UpdateService.NormalizeVersion(version) > UpdateService.CurrentVersion; } }
-        public string[] Notes(string language) {
+        // Not named Notes: Mono's JavaScriptSerializer skips a property that shares its name with a method.
+        public string[] NotesFor(string language) {
             string[] value;
             // Falls back to English notes, then to an empty list.
             if (notes != null && (notes.TryGetValue(language, out value) || notes.TryGetValue("en", out value))) return value;

@@ -30,6 +30,8 @@ namespace TalbeTix
         private readonly Func<DateTime> now;
         private Task<FmsUpdateResult> pending;
 
+        public UpdateService() : this(new HttpClient(), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrariNix", "FMS", "update.json"), () => DateTime.UtcNow) { }
+
         public UpdateService(HttpClient client, string path, Func<DateTime> now)
         {
             this.client = client;
