@@ -87,7 +87,7 @@ namespace TalbeTix {
 /// Self-test: writes screenshots, a PDF and test-results.txt under "qa". A failure throws up to
 /// Main, which writes test-failure.txt.
 /// </summary>
-internal static class Tests {
+internal static partial class Tests {
  private static int count;static List<string> results=new List<string>();
  /// <summary>
  /// Stops at the first failure; only passes are counted and listed.
@@ -159,6 +159,7 @@ internal static class Tests {
   using(Store deleted=new Store(exampleDir)){deleted.InitializeExampleIfNew();Assert(deleted.Data.Records.Count==0,"restart does not restore deleted example");}
   // InitializeExampleIfNew must not touch a populated database.
   using(Store populated=new Store(work)){string before=File.ReadAllText(populated.PathName);populated.InitializeExampleIfNew();Assert(before==File.ReadAllText(populated.PathName),"existing populated database left byte-for-byte unchanged");}
+  Jobs(outDir);
   File.WriteAllText(Path.Combine(outDir,"test-results.txt"),"ALL PASSED: "+count+"\r\n"+string.Join("\r\n",results));
  }
  /// <summary>
