@@ -229,7 +229,6 @@ public class Sidebar : Panel {
 /// </summary>
 public class ThemeCombo : ComboBox {
  public ThemeCombo(){DrawMode=DrawMode.OwnerDrawFixed;FlatStyle=FlatStyle.Flat;}
- protected override void OnFontChanged(EventArgs e){base.OnFontChanged(e);ItemHeight=Font.Height+8;}
  protected override void OnDrawItem(DrawItemEventArgs e){if(e.Index<0)return;bool selected=(e.State&DrawItemState.Selected)!=0;
   using(SolidBrush b=new SolidBrush(selected?Theme.Teal:BackColor))e.Graphics.FillRectangle(b,e.Bounds);
   using(SolidBrush b=new SolidBrush(selected?Theme.Bg:ForeColor))using(StringFormat f=new StringFormat(StringFormatFlags.NoWrap){LineAlignment=StringAlignment.Center,Trimming=StringTrimming.EllipsisCharacter})e.Graphics.DrawString(GetItemText(Items[e.Index]),Font,b,e.Bounds,f);}
