@@ -221,6 +221,8 @@ namespace TalbeTix
             g.ColumnHeadersDefaultCellStyle=new DataGridViewCellStyle{BackColor=Color.FromArgb(35,35,38),ForeColor=Theme.Muted,Font=Theme.Font(9,FontStyle.Bold),Padding=new Padding(10,0,0,0),SelectionBackColor=Color.FromArgb(35,35,38)};
             g.DefaultCellStyle=new DataGridViewCellStyle{BackColor=Theme.Surface,ForeColor=Theme.Ink,SelectionBackColor=Color.FromArgb(62,48,37),SelectionForeColor=Theme.Ink,Font=Theme.Font(10,FontStyle.Regular),Padding=new Padding(10,0,0,0)};
             g.RowTemplate.Height=64;
+            // Header clicks don't sort, so the rows keep the order they were filled in.
+            g.ColumnAdded+=delegate(object s,DataGridViewColumnEventArgs e){e.Column.SortMode=DataGridViewColumnSortMode.NotSortable;};
             return g;
         }
         private void RefreshGrid()
