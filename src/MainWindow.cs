@@ -272,7 +272,7 @@ namespace TalbeTix
             // removed.
             Database next=Store.Clone();
             next.Records.RemoveAll(delegate(Record x){return x.Id==r.Id;});
-            Store.Commit(next);RefreshGrid();
+            Store.Commit(next);ShowView(view);
         }
         private void Hosts()
         {

@@ -28,7 +28,7 @@ namespace TalbeTix
    state=Theme.Label("Можно сохранить неполную анкету как черновик.",9,Theme.Muted);state.Dock=DockStyle.Bottom;state.Height=34;root.Controls.Add(body);root.Controls.Add(state);root.Controls.Add(actions);root.Controls.Add(bar);root.Controls.Add(help);root.Controls.Add(title);
    // Save sets DialogResult to OK before Close, so closing after a save never asks. Cancel, or Yes
    // with a failed save, keeps the window open.
-   FormClosing+=delegate(object sender,FormClosingEventArgs e){Collect();if(dirty&&DialogResult!=System.Windows.Forms.DialogResult.OK){DialogResult a=System.Windows.Forms.MessageBox.Show("Сохранить изменения в уведомлении?","ФМС",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);if(a==DialogResult.Cancel)e.Cancel=true;else if(a==DialogResult.Yes){try{if(!SaveRecord())e.Cancel=true;}catch(Exception ex){System.Windows.Forms.MessageBox.Show(ex.Message);e.Cancel=true;}}}};
+   FormClosing+=delegate(object sender,FormClosingEventArgs e){Collect();if(dirty&&DialogResult!=System.Windows.Forms.DialogResult.OK){DialogResult a=System.Windows.Forms.MessageBox.Show("Сохранить изменения в уведомлении?","ФМС",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);if(a==DialogResult.Cancel)e.Cancel=true;else if(a==DialogResult.Yes){try{if(!SaveRecord())e.Cancel=true;else DialogResult=System.Windows.Forms.DialogResult.OK;}catch(Exception ex){System.Windows.Forms.MessageBox.Show(ex.Message);e.Cancel=true;}}}};
    // SuppressKeyPress keeps the S out of the focused box.
    KeyPreview=true;KeyDown+=delegate(object sender,KeyEventArgs e){if(e.Control&&e.KeyCode==Keys.S){Theme.Safe(Save);e.SuppressKeyPress=true;}};
    // Opens clean even though defaults were written into Current.
