@@ -42,10 +42,10 @@ namespace TalbeTix {
         void Print(){if(!Valid())return;using(var doc=new PrintDocument()){int current=0,end=3;doc.DocumentName="ФМС — "+record.Name;doc.DefaultPageSettings.PaperSize=new PaperSize("A4",827,1169);doc.DefaultPageSettings.Margins=new Margins(0,0,0,0);doc.DefaultPageSettings.Landscape=false;doc.OriginAtMargins=false;
                 // Reset on every print run so the 0-based page range follows the dialog choice.
                 doc.BeginPrint+=delegate(object s,PrintEventArgs e){current=doc.PrinterSettings.PrintRange==PrintRange.SomePages?doc.PrinterSettings.FromPage-1:0;end=doc.PrinterSettings.PrintRange==PrintRange.SomePages?doc.PrinterSettings.ToPage-1:3;};
-                // Page units are hundredths of an inch with the origin at the printable corner.
-                // Shifting by the hard margins puts it at the paper corner, and 100/72 scales
-                // point coordinates to fit.
-                doc.PrintPage+=delegate(object s,PrintPageEventArgs ev){var g=ev.Graphics;var state=g.Save();g.TranslateTransform(-ev.PageSettings.HardMarginX,-ev.PageSettings.HardMarginY);g.ScaleTransform(100f/72f,100f/72f);using(var strip=Model.Image("form"+(current+1)+".png"))FormRenderer.Draw(g,current,record,strip,false);g.Restore(state);current++;ev.HasMorePages=current<=end;};
+                // Page units are set to points, the form's own unit, with the origin at the
+                // printable corner. Shifting by the hard margins (hundredths of an inch, 72/100 in
+                // points) puts it at the paper corner.
+                doc.PrintPage+=delegate(object s,PrintPageEventArgs ev){var g=ev.Graphics;var state=g.Save();g.PageUnit=GraphicsUnit.Point;g.TranslateTransform(-ev.PageSettings.HardMarginX*0.72f,-ev.PageSettings.HardMarginY*0.72f);using(var strip=Model.Image("form"+(current+1)+".png"))FormRenderer.Draw(g,current,record,strip,false);g.Restore(state);current++;ev.HasMorePages=current<=end;};
                 // Duplex.Vertical flips on the long edge for portrait sheets. The size check
                 // allows small driver rounding below 827x1169.
                 using(var dlg=new PrintDialog{Document=doc,UseEXDialog=true,AllowSomePages=true}){doc.PrinterSettings.MinimumPage=1;doc.PrinterSettings.MaximumPage=4;doc.PrinterSettings.FromPage=1;doc.PrinterSettings.ToPage=4;if(doc.PrinterSettings.CanDuplex)doc.PrinterSettings.Duplex=Duplex.Vertical;if(dlg.ShowDialog(this)==DialogResult.OK){if(doc.DefaultPageSettings.PaperSize.Width<800||doc.DefaultPageSettings.PaperSize.Height<1140)throw new Exception("Для бланка выберите бумагу А4 и книжную ориентацию.");doc.Print();status.Text="Задание отправлено на принтер. Проверьте полученные листы.";}}}}
