@@ -41,12 +41,15 @@ internal static partial class Tests {
   }
   // The packages are refused the way DownloadAsync refuses them: an exception, then CleanupStage.
   string exe=System.Reflection.Assembly.GetExecutingAssembly().Location;
+  // Each refusal comes from its own check: the hash and content checks refuse before anything is
+  // extracted, and an unsigned FMS.exe is refused only after extraction, by the signature check.
   foreach(string kind in new[]{"hash","no FMS.exe","unsigned"}){
    string stage=Path.Combine(outDir,"stage-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(stage);string archive=Path.Combine(stage,"release.zip");
    using(ZipArchive zip=ZipFile.Open(archive,ZipArchiveMode.Create))zip.CreateEntryFromFile(exe,kind=="no FMS.exe"?"Other.exe":"FMS.exe");
    FmsRelease release=new FmsRelease{schemaVersion=1,version="99.0.0",downloadUrl="https://downloads.example/fms-99.0.0.zip",bytes=new FileInfo(archive).Length,sha256=kind=="hash"?new string('0',64):UpdateInstaller.Hash(archive)};
-   bool refused=false;try{UpdateInstaller.ExtractVerified(archive,stage,release);}catch(Exception){refused=true;UpdateInstaller.CleanupStage(stage);}
-   Assert(refused&&Directory.GetFiles(stage).Length==0,"update package refused: "+kind);
+   Exception refusal=null;bool extracted=false;try{UpdateInstaller.ExtractVerified(archive,stage,release);}catch(Exception ex){refusal=ex;extracted=File.Exists(Path.Combine(stage,"next.exe"));UpdateInstaller.CleanupStage(stage);}
+   string expected=kind=="hash"?"Контрольная сумма":kind=="no FMS.exe"?"Неверное содержимое":null;
+   Assert(refusal!=null&&Directory.GetFiles(stage).Length==0&&(expected==null?extracted:!extracted&&refusal is InvalidDataException&&refusal.Message.StartsWith(expected)),"update package refused: "+kind);
   }
   using(Store store=new Store(Path.Combine(outDir,"jobs-"+Guid.NewGuid().ToString("N")))){
    Record first=Sample();store.Save(first);Record again=first.Copy(true);again.Values["Entry"]="01.06.2026";store.Save(again);Record other=Sample();other.Values["Surname"]="ДРУГОВ";store.Save(other);
@@ -62,8 +65,10 @@ internal static partial class Tests {
    }
    using(RecordEditor editor=new RecordEditor(store,new Record(),true))Assert(editor.Current.Get("HostSurname")=="ПЕРВОВ","last used host template prefilled");
   }
-  using(PreviewWindow preview=Show(new PreviewWindow(Sample()))){PictureBox page=All(preview).OfType<PictureBox>().Single();Assert(page.Image!=null&&page.Image.Height>page.Image.Width&&page.Width>0,"preview shows the page image");preview.Close();}
-  using(ProductAbout about=Show(new ProductAbout())){Assert(All(about).Any(c=>c.Text=="Версия "+UpdateService.DisplayVersion),"about shows the version");about.Close();}
+  // The record's surname leaves dark pixels inside the first «Фамилия» cell of the shown page.
+  using(PreviewWindow preview=Show(new PreviewWindow(Sample()))){Bitmap page=(Bitmap)All(preview).OfType<PictureBox>().Single().Image;Box cell=Model.Fields.Single(f=>f.Key=="Surname").Places[0][0];float k=page.Width/FormRenderer.Width;bool ink=false;
+   for(int x=(int)((cell.X+2)*k);x<(cell.X+cell.W-2)*k;x++)for(int y=(int)((cell.Y+2)*k);y<(cell.Y+cell.H-2)*k;y++)ink|=page.GetPixel(x,y).GetBrightness()<0.5f;Assert(ink,"preview shows the page with the record's text");preview.Close();}
+  using(ProductAbout about=Show(new ProductAbout())){Assert(All(about).Any(c=>c.Text=="Версия 1.0.0"),"about shows the version");about.Close();}
  }
 }
 }
