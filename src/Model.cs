@@ -126,8 +126,10 @@ namespace TalbeTix
         }
         /// <summary>
         /// The separators keep field boundaries distinct, so "AB" + "C" does not match "A" + "BC".
+        /// A record with none of these fields filled in is identified by its own PersonId, so
+        /// unrelated drafts are not merged into one person.
         /// </summary>
-        public static string Identity(Record r) { return Normalize(r.Get("Surname") + "|" + r.Get("Given") + "|" + r.Get("Birth") + "|" + r.Get("DocSeries") + "|" + r.Get("DocNumber") + "|" + r.Get("BirthAct")); }
+        public static string Identity(Record r) { var id = Normalize(r.Get("Surname") + "|" + r.Get("Given") + "|" + r.Get("Birth") + "|" + r.Get("DocSeries") + "|" + r.Get("DocNumber") + "|" + r.Get("BirthAct")); return id.Trim('|', ' ') == "" ? r.PersonId : id; }
         public static bool Expired(Record r) { DateTime d; return Date(r.Get("Until"), out d) && d < DateTime.Today; }
         /// <summary>
         /// Example records are never judged. Validation errors take precedence over expiry.

@@ -52,13 +52,13 @@ internal static partial class Tests {
    Assert(refusal!=null&&Directory.GetFiles(stage).Length==0&&(expected==null?extracted:!extracted&&refusal is InvalidDataException&&refusal.Message.StartsWith(expected)),"update package refused: "+kind);
   }
   using(Store store=new Store(Path.Combine(outDir,"jobs-"+Guid.NewGuid().ToString("N")))){
-   Record first=Sample();store.Save(first);Record again=first.Copy(true);again.Values["Entry"]="01.06.2026";store.Save(again);Record other=Sample();other.Values["Surname"]="ДРУГОВ";store.Save(other);
+   Record first=Sample();store.Save(first);Record again=first.Copy(true);again.Values["Entry"]="01.06.2026";store.Save(again);Record other=Sample();other.Values["Surname"]="ДРУГОВ";store.Save(other);Record draft=new Record{Values={{"Middle","А"}}},unrelated=new Record{Values={{"Middle","Б"}}};store.Save(draft);store.Save(unrelated);
    store.Commit(new Database{Records=store.Data.Records,Hosts=new List<HostProfile>{new HostProfile{Name="Дом",Values={{"HostSurname","ПЕРВОВ"}}},new HostProfile{Name="Офис",Values={{"HostSurname","ВТОРОВ"}}}},LastHost="Дом"});
    using(MainWindow main=Show(new MainWindow(store))){
     main.ShowView("Иностранные граждане");Application.DoEvents();DataGridView people=All(main).OfType<DataGridView>().Single();
-    Assert(people.Rows.Count==2&&people.Rows.Cast<DataGridViewRow>().Single(r=>(string)r.Cells[0].Value==first.Name).Cells[4].Value.ToString()=="2","foreigners list: one row per person with the number of notifications");
+    Assert(people.Rows.Count==4&&people.Rows.Cast<DataGridViewRow>().Single(r=>(string)r.Cells[0].Value==first.Name).Cells[4].Value.ToString()=="2","foreigners list: one row per person with the number of notifications, unrelated drafts apart");
     main.ShowView("Уведомления");Application.DoEvents();DataGridView list=All(main).OfType<DataGridView>().Single();int before=list.Rows.Count;All(main).OfType<TextBox>().Single().Text="ДРУГОВ";
-    Assert(before==3&&list.Rows.Count==1&&(string)list.Rows[0].Cells[0].Value==other.Name,"notifications list and search");
+    Assert(before==5&&list.Rows.Count==1&&(string)list.Rows[0].Cells[0].Value==other.Name,"notifications list and search");
     main.ShowView("Принимающие стороны");Application.DoEvents();DataGridView hosts=All(main).OfType<DataGridView>().Single();
     Assert(hosts.Rows.Count==2&&(string)hosts.Rows[0].Cells[0].Value=="Дом"&&(string)hosts.Rows[1].Cells[0].Value=="Офис","host templates listed");
     main.Close();
