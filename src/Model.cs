@@ -300,22 +300,22 @@ namespace TalbeTix
         private static byte[] CompressedGray(Bitmap b)
         {
             var gray = new byte[b.Width * b.Height];
-            var lock1 = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            var bits = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             try
             {
                 // Stride can include row padding beyond Width * 3 bytes, so each row is copied on
                 // its own and only the first Width pixels are read.
-                var row = new byte[Math.Abs(lock1.Stride)];
+                var row = new byte[Math.Abs(bits.Stride)];
                 for (int y = 0; y < b.Height; y++)
                 {
-                    Marshal.Copy(IntPtr.Add(lock1.Scan0, y * lock1.Stride), row, 0, row.Length);
+                    Marshal.Copy(IntPtr.Add(bits.Scan0, y * bits.Stride), row, 0, row.Length);
                     // Format24bppRgb stores pixels in blue, green, red order, so the weights 114,
                     // 587 and 299 apply to B, G and R. White (255, 255, 255) gives 255000 / 1000 =
                     // 255.
                     for (int x = 0; x < b.Width; x++) gray[y * b.Width + x] = (byte)((row[x * 3] * 114 + row[x * 3 + 1] * 587 + row[x * 3 + 2] * 299) / 1000);
                 }
             }
-            finally { b.UnlockBits(lock1); }
+            finally { b.UnlockBits(bits); }
             using (var bytes = new MemoryStream())
             {
                 // DeflateStream writes raw deflate data, but the PDF FlateDecode filter expects a
