@@ -28,7 +28,7 @@ namespace TalbeTix {
         /// gives (940-40)*595.32/842.04 ≈ 636 px width. Otherwise 827 is used, A4 width in
         /// hundredths of an inch.
         /// </summary>
-        void LayoutImage(){if(image.Image==null)return;int w=fit?Math.Max(200,Math.Min(scroll.ClientSize.Width-55,(int)((scroll.ClientSize.Height-40)*595.32f/842.04f))):827;image.Size=new Size(w,(int)(w*842.04f/595.32f));image.Location=new Point(Math.Max(20,(scroll.ClientSize.Width-w)/2),20);}
+        void LayoutImage(){if(image.Image==null)return;int w=fit?Math.Max(200,Math.Min(scroll.ClientSize.Width-55,(int)((scroll.ClientSize.Height-40)*FormRenderer.Width/FormRenderer.Height))):827;image.Size=new Size(w,(int)(w*FormRenderer.Height/FormRenderer.Width));image.Location=new Point(Math.Max(20,(scroll.ClientSize.Width-w)/2),20);}
         /// <summary>
         /// Only missing-field messages may be skipped with confirmation. Any other error blocks
         /// output.

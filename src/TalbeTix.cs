@@ -122,7 +122,7 @@ internal static partial class Tests {
   HashSet<string> cells=new HashSet<string>();
   // Notes are never printed. Every other field needs a print place or a choice; each box must lie
   // inside the page and no two may share page and top-left corner.
-  foreach(Field f in Model.Fields){if(f.Kind=="notes")continue;Assert(f.Places.Count>0||f.Choices.Count>0,"print mapping: "+f.Key);foreach(var placeList in f.Places)foreach(Box b in placeList){Assert(b.X>=0&&b.Y>=0&&b.X+b.W<595.32f&&b.Y+b.H<842.04f,"page bounds: "+f.Key);string key=b.Page+":"+b.X+":"+b.Y;Assert(cells.Add(key),"unique cell: "+f.Key);}}
+  foreach(Field f in Model.Fields){if(f.Kind=="notes")continue;Assert(f.Places.Count>0||f.Choices.Count>0,"print mapping: "+f.Key);foreach(var placeList in f.Places)foreach(Box b in placeList){Assert(b.X>=0&&b.Y>=0&&b.X+b.W<FormRenderer.Width&&b.Y+b.H<FormRenderer.Height,"page bounds: "+f.Key);string key=b.Page+":"+b.X+":"+b.Y;Assert(cells.Add(key),"unique cell: "+f.Key);}}
   for(int p=0;p<4;p++)using(Bitmap bmp=FormRenderer.Render(p,good,130,true))bmp.Save(Path.Combine(outDir,"print-"+(p+1)+".png"));
   // A file size over 10000 bytes stands in for a PDF with real content.
   FormRenderer.Pdf(Path.Combine(outDir,"test-notification.pdf"),good,true);Assert(new FileInfo(Path.Combine(outDir,"test-notification.pdf")).Length>10000,"four-page PDF exported");
