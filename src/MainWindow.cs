@@ -188,7 +188,7 @@ namespace TalbeTix
             for(int i=0;i<3;i++){
                 stats.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.333f));
                 Panel p=Theme.Panel();p.Dock=DockStyle.Fill;p.Margin=new Padding(0,0,i<2?14:0,12);
-                Label n=Theme.Label(values[i],25,Theme.Teal);n.SetBounds(19,4,110,51);p.Controls.Add(n);
+                Label n=Theme.Label(values[i],25,Theme.Accent);n.SetBounds(19,4,110,51);p.Controls.Add(n);
                 Label l=Theme.Label(labels[i],10,Theme.Muted);l.SetBounds(20,62,340,32);p.Controls.Add(l);stats.Controls.Add(p,i,0);
             }
             FlowLayoutPanel tools=Theme.Bar(72);

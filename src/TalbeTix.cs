@@ -26,7 +26,7 @@ public sealed class ProductAbout : Form {
  Panel line=new Panel{BackColor=Theme.Line};line.SetBounds(34,254,672,1);Controls.Add(line);
  // Opening the link goes through Theme.Safe, so a failed browser launch shows a message instead of
  // crashing.
- Add("Разработчик",34,278,670,30,10,Theme.Muted);Add("© 2026 Иван Петров",34,313,670,40,14,Theme.Ink);LinkLabel site=new LinkLabel{Text="studio.example",Font=Theme.Font(12,FontStyle.Regular),LinkColor=Theme.Teal,ActiveLinkColor=Theme.Lime,VisitedLinkColor=Theme.Teal,AutoSize=true};site.Location=new Point(34,364);site.LinkClicked+=(s,e)=>Theme.Safe(()=>Process.Start(new ProcessStartInfo("https://studio.example"){UseShellExecute=true}));Controls.Add(site);
+ Add("Разработчик",34,278,670,30,10,Theme.Muted);Add("© 2026 Иван Петров",34,313,670,40,14,Theme.Ink);LinkLabel site=new LinkLabel{Text="studio.example",Font=Theme.Font(12,FontStyle.Regular),LinkColor=Theme.Accent,ActiveLinkColor=Theme.Lime,VisitedLinkColor=Theme.Accent,AutoSize=true};site.Location=new Point(34,364);site.LinkClicked+=(s,e)=>Theme.Safe(()=>Process.Start(new ProcessStartInfo("https://studio.example"){UseShellExecute=true}));Controls.Add(site);
  Add("Northwind Apps · авторские программы",34,407,670,34,10,Theme.Muted);Add("support@studio.example",34,449,670,34,11,Theme.Ink);
  // The button is both accept and cancel, so Enter and Esc both close the dialog.
  Add("Windows 10 / 11 · Бесплатно",34,533,450,34,10,Theme.Muted);ActionButton close=Theme.Button("Закрыть",Close,false);close.SetBounds(534,524,172,52);Controls.Add(close);AcceptButton=close;CancelButton=close;}
@@ -171,7 +171,7 @@ internal static partial class Tests {
 
 namespace TalbeTix {
 public static class Theme {
- public static Color Ink=Color.FromArgb(0xf5,0xdb,0xc4),Muted=Color.FromArgb(0xc8,0xc0,0xb7),Teal=Color.FromArgb(0xb5,0x88,0x63),Bg=Color.FromArgb(0x12,0x13,0x15),Line=Color.FromArgb(0x42,0x40,0x3e),Lime=Color.FromArgb(0xf0,0xd9,0xb5),Surface=Color.FromArgb(0x1c,0x1d,0x20),Input=Color.FromArgb(0x24,0x25,0x29),SidebarBg=Color.FromArgb(0x0b,0x0b,0x0d);
+ public static Color Ink=Color.FromArgb(0xf5,0xdb,0xc4),Muted=Color.FromArgb(0xc8,0xc0,0xb7),Accent=Color.FromArgb(0xb5,0x88,0x63),Bg=Color.FromArgb(0x12,0x13,0x15),Line=Color.FromArgb(0x42,0x40,0x3e),Lime=Color.FromArgb(0xf0,0xd9,0xb5),Surface=Color.FromArgb(0x1c,0x1d,0x20),Input=Color.FromArgb(0x24,0x25,0x29),SidebarBg=Color.FromArgb(0x0b,0x0b,0x0d);
  [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr handle,int attribute,ref int value,int size);
  /// <summary>
  /// Sizes are in pixels. Below 20 the size is doubled, from 20 up it is multiplied by 1.6: 10 gives
@@ -212,7 +212,7 @@ public static class Theme {
 public class ActionButton : Button {
  public bool Primary,Nav;
  public ActionButton(){FlatStyle=FlatStyle.Flat;FlatAppearance.BorderSize=0;Cursor=Cursors.Hand;}
- protected override void OnPaint(PaintEventArgs e){Color back=!Enabled?Theme.Line:Primary?Theme.Teal:Nav?Theme.SidebarBg:Theme.Surface,fore=!Enabled?Theme.Muted:Primary?Theme.Bg:Theme.Ink;
+ protected override void OnPaint(PaintEventArgs e){Color back=!Enabled?Theme.Line:Primary?Theme.Accent:Nav?Theme.SidebarBg:Theme.Surface,fore=!Enabled?Theme.Muted:Primary?Theme.Bg:Theme.Ink;
   using(SolidBrush b=new SolidBrush(back))e.Graphics.FillRectangle(b,ClientRectangle);if(!Primary&&!Nav&&Enabled)using(Pen p=new Pen(Theme.Line))e.Graphics.DrawRectangle(p,0,0,Width-1,Height-1);
   using(SolidBrush b=new SolidBrush(fore))using(StringFormat f=new StringFormat(StringFormatFlags.NoWrap){Alignment=Nav?StringAlignment.Near:StringAlignment.Center,LineAlignment=StringAlignment.Center,Trimming=StringTrimming.EllipsisCharacter})e.Graphics.DrawString(Text,Font,b,new RectangleF(Nav?20:2,0,Width-(Nav?20:4),Height),f);}
 }
@@ -230,7 +230,7 @@ public class Sidebar : Panel {
 public class ThemeCombo : ComboBox {
  public ThemeCombo(){DrawMode=DrawMode.OwnerDrawFixed;FlatStyle=FlatStyle.Flat;}
  protected override void OnDrawItem(DrawItemEventArgs e){if(e.Index<0)return;bool selected=(e.State&DrawItemState.Selected)!=0;
-  using(SolidBrush b=new SolidBrush(selected?Theme.Teal:BackColor))e.Graphics.FillRectangle(b,e.Bounds);
+  using(SolidBrush b=new SolidBrush(selected?Theme.Accent:BackColor))e.Graphics.FillRectangle(b,e.Bounds);
   using(SolidBrush b=new SolidBrush(selected?Theme.Bg:ForeColor))using(StringFormat f=new StringFormat(StringFormatFlags.NoWrap){LineAlignment=StringAlignment.Center,Trimming=StringTrimming.EllipsisCharacter})e.Graphics.DrawString(GetItemText(Items[e.Index]),Font,b,e.Bounds,f);}
 }
 }
