@@ -28,7 +28,7 @@ namespace TalbeTix
    state=Theme.Label("Можно сохранить неполную анкету как черновик.",9,Theme.Muted);state.Dock=DockStyle.Bottom;state.Height=34;root.Controls.Add(body);root.Controls.Add(state);root.Controls.Add(actions);root.Controls.Add(bar);root.Controls.Add(help);root.Controls.Add(title);
    // Save sets DialogResult to OK before Close, so closing after a save never asks. Cancel, or Yes
    // with a failed save, keeps the window open.
-   FormClosing+=delegate(object sender,FormClosingEventArgs e){Collect();if(dirty&&DialogResult!=System.Windows.Forms.DialogResult.OK){DialogResult a=System.Windows.Forms.MessageBox.Show("Сохранить изменения в уведомлении?","ФМС",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);if(a==DialogResult.Cancel)e.Cancel=true;else if(a==DialogResult.Yes){try{if(!SaveRecord())e.Cancel=true;else DialogResult=System.Windows.Forms.DialogResult.OK;}catch(Exception ex){System.Windows.Forms.MessageBox.Show(ex.Message);e.Cancel=true;}}}};
+   FormClosing+=delegate(object sender,FormClosingEventArgs e){Collect();if(dirty&&DialogResult!=DialogResult.OK){DialogResult a=MessageBox.Show("Сохранить изменения в уведомлении?","ФМС",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);if(a==DialogResult.Cancel)e.Cancel=true;else if(a==DialogResult.Yes){try{if(!SaveRecord())e.Cancel=true;else DialogResult=DialogResult.OK;}catch(Exception ex){MessageBox.Show(ex.Message);e.Cancel=true;}}}};
    // SuppressKeyPress keeps the S out of the focused box.
    KeyPreview=true;KeyDown+=delegate(object sender,KeyEventArgs e){if(e.Control&&e.KeyCode==Keys.S){Theme.Safe(Save);e.SuppressKeyPress=true;}};
    // Opens clean even though defaults were written into Current.
@@ -75,14 +75,14 @@ namespace TalbeTix
   /// <summary>
   /// A nameless record isn't stored. Returning false also cancels a pending close.
   /// </summary>
-  bool SaveRecord(){Collect();if(string.IsNullOrWhiteSpace(Current.Name)){System.Windows.Forms.MessageBox.Show("Укажите хотя бы фамилию или имя, чтобы найти черновик в базе.","ФМС");Switch(0);return false;}store.Save(Current);dirty=false;return true;}
-  void Save(){if(SaveRecord()){DialogResult=System.Windows.Forms.DialogResult.OK;Close();}}
+  bool SaveRecord(){Collect();if(string.IsNullOrWhiteSpace(Current.Name)){MessageBox.Show("Укажите хотя бы фамилию или имя, чтобы найти черновик в базе.","ФМС");Switch(0);return false;}store.Save(Current);dirty=false;return true;}
+  void Save(){if(SaveRecord()){DialogResult=DialogResult.OK;Close();}}
   void Check(){Collect();var errors=Model.Errors(Current);state.Text=errors.Count==0?"Базовая проверка пройдена. Сверьте бланк с документами перед печатью.":"Найдено замечаний: "+errors.Count;ShowErrors(errors);}
   public static void ShowErrors(List<string> es)
   {
    if(es.Count==0)
    {
-    System.Windows.Forms.MessageBox.Show(
+    MessageBox.Show(
      "Базовая проверка пройдена.\nПроверьте применимые к вашему случаю поля и сведения по оригиналам документов.",
      "Проверка",
      MessageBoxButtons.OK,
@@ -117,7 +117,7 @@ namespace TalbeTix
   /// Index 0 is the placeholder item, so a template sits at Hosts[SelectedIndex-1]. Template keys
   /// are removed first so fields the template lacks don't keep the previous host's values.
   /// </summary>
-  void ApplyProfile(){if(profile.SelectedIndex<1)return;Collect();if(System.Windows.Forms.MessageBox.Show("Подставить принимающую сторону и адрес проживания из шаблона?","Шаблон",MessageBoxButtons.YesNo)!=System.Windows.Forms.DialogResult.Yes)return;foreach(string x in Current.Values.Keys.Where(Model.IsTemplate).ToArray())Current.Values.Remove(x);foreach(var v in store.Data.Hosts[profile.SelectedIndex-1].Values)Current.Values[v.Key]=v.Value;
+  void ApplyProfile(){if(profile.SelectedIndex<1)return;Collect();if(MessageBox.Show("Подставить принимающую сторону и адрес проживания из шаблона?","Шаблон",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;foreach(string x in Current.Values.Keys.Where(Model.IsTemplate).ToArray())Current.Values.Remove(x);foreach(var v in store.Data.Hosts[profile.SelectedIndex-1].Values)Current.Values[v.Key]=v.Value;
    // editors is cleared before Switch so the Collect inside it writes nothing back, and the
    // template values just copied into Current survive. dirty is set afterwards because Changed is
    // muted during the rebuild.
@@ -125,12 +125,12 @@ namespace TalbeTix
   /// <summary>
   /// The name match is case-insensitive. A replaced template keeps its position in the list.
   /// </summary>
-  void SaveProfile(){Collect();string name=Ask("Название шаблона",Current.Get("HostType")=="Организация"?Current.Get("OrgName"):Current.Get("HostSurname")+" "+Current.Get("HostGiven"));if(string.IsNullOrWhiteSpace(name))return;var db=store.Clone();int old=db.Hosts.FindIndex(delegate(HostProfile h){return h.Name.Equals(name,StringComparison.CurrentCultureIgnoreCase);});if(old>=0&&System.Windows.Forms.MessageBox.Show("Заменить существующий шаблон «"+name+"»?","Шаблон",MessageBoxButtons.YesNo)!=System.Windows.Forms.DialogResult.Yes)return;
+  void SaveProfile(){Collect();string name=Ask("Название шаблона",Current.Get("HostType")=="Организация"?Current.Get("OrgName"):Current.Get("HostSurname")+" "+Current.Get("HostGiven"));if(string.IsNullOrWhiteSpace(name))return;var db=store.Clone();int old=db.Hosts.FindIndex(delegate(HostProfile h){return h.Name.Equals(name,StringComparison.CurrentCultureIgnoreCase);});if(old>=0&&MessageBox.Show("Заменить существующий шаблон «"+name+"»?","Шаблон",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
    var p=new HostProfile{Name=name,Values=Current.Values.Where(delegate(KeyValuePair<string,string> v){return Model.IsTemplate(v.Key);}).ToDictionary(delegate(KeyValuePair<string,string> v){return v.Key;},delegate(KeyValuePair<string,string> v){return v.Value;})};
    if(old>=0)db.Hosts[old]=p;else db.Hosts.Add(p);db.LastHost=name;store.Commit(db);profile.Items.Clear();profile.Items.Add("Принимающий + адрес");foreach(var h in store.Data.Hosts)profile.Items.Add(h.Name);profile.SelectedIndex=0;state.Text="Шаблон «"+name+"» сохранён.";}
   /// <summary>
   /// Returns the trimmed text only on OK; otherwise null.
   /// </summary>
-  static string Ask(string label,string value){using(Form f=new Form()){Theme.Apply(f);f.Text=label;f.ClientSize=new Size(460,125);f.FormBorderStyle=FormBorderStyle.FixedDialog;f.MaximizeBox=false;f.MinimizeBox=false;TextBox t=new TextBox{BackColor=Theme.Input,ForeColor=Theme.Ink,Text=value,Left=20,Top=20,Width=420};ActionButton ok=Theme.Button("Сохранить",delegate(){f.DialogResult=System.Windows.Forms.DialogResult.OK;f.Close();},true);ok.SetBounds(280,70,160,35);f.Controls.Add(t);f.Controls.Add(ok);f.AcceptButton=ok;return f.ShowDialog()==System.Windows.Forms.DialogResult.OK?t.Text.Trim():null;}}
+  static string Ask(string label,string value){using(Form f=new Form()){Theme.Apply(f);f.Text=label;f.ClientSize=new Size(460,125);f.FormBorderStyle=FormBorderStyle.FixedDialog;f.MaximizeBox=false;f.MinimizeBox=false;TextBox t=new TextBox{BackColor=Theme.Input,ForeColor=Theme.Ink,Text=value,Left=20,Top=20,Width=420};ActionButton ok=Theme.Button("Сохранить",delegate(){f.DialogResult=DialogResult.OK;f.Close();},true);ok.SetBounds(280,70,160,35);f.Controls.Add(t);f.Controls.Add(ok);f.AcceptButton=ok;return f.ShowDialog()==DialogResult.OK?t.Text.Trim():null;}}
  }
 }
